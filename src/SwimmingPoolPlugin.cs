@@ -349,12 +349,10 @@ namespace Get.Front.Plugins.PoolEnterance
                 session.AddOrderGuest(userClient.Name, x);
 
                 var submittedEntities = PluginContext.Operations.SubmitChanges(credentials, session);
-                // The new order is found again as a New order on the same table; if several New
-                // orders share that table, First() may pick one that is not the new order.
-                var res = PluginContext.Operations.GetOrders(false, false).Where(i => i.Status == OrderStatus.New && i.Tables.Contains(order.Tables.First()));
+                var res = submittedEntities.Get(x);
                 // The fourth argument is passed as true.
-                PluginContext.Operations.AddOrderExternalData(res.First().Id.ToString(), JsonConvert.SerializeObject(c), true, res.First(), credentials);
-                PluginContext.Operations.AddClientToOrder(credentials, res.First(), userClient);
+                PluginContext.Operations.AddOrderExternalData(res.Id.ToString(), JsonConvert.SerializeObject(c), true, res, credentials);
+                PluginContext.Operations.AddClientToOrder(credentials, res, userClient);
             }
             catch (Exception ex)
             {
