@@ -61,7 +61,7 @@ while ((line = Console.ReadLine()) != null)
             default: Console.WriteLine($"unknown command: {w[0]}"); break;
         }
     }
-    catch (Exception ex) when (ex is FormatException || ex is InvalidOperationException || ex is IndexOutOfRangeException || ex is ArgumentException)
+    catch (Exception ex)
     {
         Console.WriteLine($"bad line: {line} ({ex.Message})");
     }
