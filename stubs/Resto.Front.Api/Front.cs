@@ -88,7 +88,6 @@ namespace Resto.Front.Api
         readonly Subject<IScreen> _screenChanged = new Subject<IScreen>();
         readonly Subject<(IOrder, IPointOfSale, IOperationService, IViewManager, INavigatingToPaymentScreenOperationContext)> _navigatingToPaymentScreen = new Subject<(IOrder, IPointOfSale, IOperationService, IViewManager, INavigatingToPaymentScreenOperationContext)>();
         readonly Queue<Order> _changed = new Queue<Order>();
-        bool _delivering;
 
         public List<Product> Products { get; } = new List<Product>();
         public List<Client> Clients { get; } = new List<Client>();
@@ -120,20 +119,11 @@ namespace Resto.Front.Api
         /// <summary>Queues OrderChanged for the order; it is delivered once the cashier's action returns.</summary>
         void Changed(Order order) => _changed.Enqueue(order);
 
+        /// <summary>Delivers the queued changes in order, including those that handlers queue meanwhile.</summary>
         void Deliver()
         {
-            if (_delivering)
-                return;
-            _delivering = true;
-            try
-            {
-                while (_changed.Count > 0)
-                    _orderChanged.OnNext(new EntityChangedEventArgs<IOrder>(_changed.Dequeue()));
-            }
-            finally
-            {
-                _delivering = false;
-            }
+            while (_changed.Count > 0)
+                _orderChanged.OnNext(new EntityChangedEventArgs<IOrder>(_changed.Dequeue()));
         }
 
         Order NewOrder(Table table)
