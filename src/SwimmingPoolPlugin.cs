@@ -76,6 +76,8 @@ namespace Get.Front.Plugins.PoolEnterance
             }catch(Exception)
             {
                 PluginContext.Operations.AddErrorMessage(Resource.ConfigError, "PoolEnterance");
+                AppDomain.CurrentDomain.UnhandledException -= CurrentDomain_UnhandledException;
+                TaskScheduler.UnobservedTaskException -= TaskScheduler_UnobservedTaskException;
                 throw new Exception();
             }
             PluginContext.Operations.AddNotificationMessage(Resource.PluginStarted??"" , "PoolEnterance");
@@ -371,10 +373,12 @@ namespace Get.Front.Plugins.PoolEnterance
 
         /// <summary>
         /// Each subscription is disposed on its own so one failure does not keep the rest alive;
-        /// the AppDomain and TaskScheduler handlers are not detached here.
+        /// the AppDomain and TaskScheduler handlers are detached too.
         /// </summary>
         public void Dispose()
         {
+            AppDomain.CurrentDomain.UnhandledException -= CurrentDomain_UnhandledException;
+            TaskScheduler.UnobservedTaskException -= TaskScheduler_UnobservedTaskException;
             foreach (var subscription in _subscriptions)
             {
                 try

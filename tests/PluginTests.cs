@@ -82,11 +82,14 @@ namespace PoolEnterance.Tests
             var link = JsonConvert.DeserializeObject<CacheModel>(followUp.ExternalData[followUp.Id.ToString()]);
             Assert.Equal((_anna.Id, _table.Id, "1001"), (link.Guest, link.Table, link.Card));
 
+            var other = _front.Open(_table, null, _towel);
             _front.Bill(followUp);
             Assert.True(_front.Pay(followUp));
-            Assert.Equal(3, _front.Orders.Count);
-            Assert.Equal(new[] { _anna.Id }, _front.Orders[2].CustomerIds);
-            Assert.Contains(_front.Orders[2].Id.ToString(), _front.Orders[2].ExternalData.Keys);
+            Assert.Equal(4, _front.Orders.Count);
+            Assert.Equal(new[] { _anna.Id }, _front.Orders[3].CustomerIds);
+            Assert.Contains(_front.Orders[3].Id.ToString(), _front.Orders[3].ExternalData.Keys);
+            Assert.Empty(other.CustomerIds);
+            Assert.Empty(other.ExternalData);
         }
 
         [Fact]
