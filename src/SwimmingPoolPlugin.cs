@@ -31,12 +31,12 @@ namespace Get.Front.Plugins.PoolEnterance
         /// Ids of orders whose guest was unlinked by the button; ScreenChanged deletes such an
         /// order once it is still New and carries no external data.
         /// </summary>
-        private List<Guid> _order = new List<Guid>();
+        private List<Guid> _unlinkedOrderIds = new List<Guid>();
         /// <summary>
         /// Tariff product ids as strings, compared against Product.Id.ToString(), so the configured
         /// values must use the same Guid text form.
         /// </summary>
-        private List<string> _list = new List<string>();
+        private List<string> _tariffProductIds = new List<string>();
         public SwimmingPoolPlugin()
         {
             const string ICON = "M64,0a64,64,0,1,0,64,64A64.07,64.07,0,0,0,64,0Zm0,122a58,58,0,1,1,58-58A58.07,58.07,0,0,1,64,122Z M92.12,35.79a3,3,0,0,0-4.24,0L64,59.75l-23.87-24A3,3,0,0,0,35.88,40L59.76,64,35.88,88a3,3,0,0,0,4.25,4.24L64,68.25l23.88,24A3,3,0,0,0,92.13,88L68.24,64,92.13,40A3,3,0,0,0,92.12,35.79Z";
@@ -49,29 +49,29 @@ namespace Get.Front.Plugins.PoolEnterance
             {
                 // Every entry must parse as a Guid and resolve to a product, otherwise the catch
                 // below aborts startup with the config error.
-                this._list = ((System.Collections.IEnumerable)AppSettings.Default.TariffItems).Cast<string>().ToList();
+                this._tariffProductIds = ((System.Collections.IEnumerable)AppSettings.Default.TariffItems).Cast<string>().ToList();
 
                 foreach (var product in products)
                 {
                     PluginContext.Log.Info($"Type: {product.Type} | Name: {product.Name} | GUID-item: {product.Id}");
                 }
-                if (_list == null || _list.Count == 0)
+                if (_tariffProductIds == null || _tariffProductIds.Count == 0)
                 {
                     PluginContext.Operations.AddErrorMessage(Resource.ConfigError, "PoolEnterance");
                     // Any failure inside this block, including Guid.Parse on bad text, ends up in
                     // the catch, which posts the error message again and rethrows.
                     throw new Exception();
                 }
-                foreach (var item in _list)
+                foreach (var item in _tariffProductIds)
                 {
-                    var verificProduct = PluginContext.Operations.GetProductById(Guid.Parse(item));
-                    if (verificProduct == null)
+                    var configuredProduct = PluginContext.Operations.GetProductById(Guid.Parse(item));
+                    if (configuredProduct == null)
                     {
 
                         PluginContext.Operations.AddErrorMessage(Resource.ConfigError, "PoolEnterance");
                         throw new Exception();
                     }
-                    PluginContext.Log.Info($"Product in config. Name: {verificProduct.Name} | {verificProduct.Id}");
+                    PluginContext.Log.Info($"Product in config. Name: {configuredProduct.Name} | {configuredProduct.Id}");
                 }
             }catch(Exception)
             {
@@ -114,8 +114,8 @@ namespace Get.Front.Plugins.PoolEnterance
                 }
                 else
                 {
-                    var tariffItems = obj.order.Items.Where(x => !x.Deleted).OfType<IOrderProductItem>();
-                    bool hasCommonProduct = tariffItems.Any(item => _list.Contains(item.Product.Id.ToString()));
+                    var productItems = obj.order.Items.Where(x => !x.Deleted).OfType<IOrderProductItem>();
+                    bool hasCommonProduct = productItems.Any(item => _tariffProductIds.Contains(item.Product.Id.ToString()));
                     PluginContext.Log.Info($"Order {obj.order.Id} hasCommonProduct {hasCommonProduct}");
                     if (hasCommonProduct)
                     {
@@ -158,21 +158,21 @@ namespace Get.Front.Plugins.PoolEnterance
                     }
 
                 }
-                // Iterates over a copy because matching ids are removed from _order inside the
-                // loop.
-                foreach (var order in _order.ToList())
+                // Iterates over a copy because matching ids are removed from _unlinkedOrderIds inside
+                // the loop.
+                foreach (var orderId in _unlinkedOrderIds.ToList())
                 {
-                    var ord = orders.FirstOrDefault(o => o.Id == order);
-                    if (ord != null)
+                    var order = orders.FirstOrDefault(o => o.Id == orderId);
+                    if (order != null)
                     {
-                        string val = PluginContext.Operations.TryGetOrderExternalDataByKey(ord, ord.Id.ToString());
+                        string val = PluginContext.Operations.TryGetOrderExternalDataByKey(order, order.Id.ToString());
                         // Deleted only after the link data is gone, so an order that was relinked
                         // in the meantime stays.
                         if (val == null)
                         {
-                            var creditials = PluginContext.Operations.AuthenticateByPin("PIN_PLACEHOLDER");
-                            PluginContext.Operations.DeleteOrder(creditials, ord);
-                            _order.Remove(order);
+                            var credentials = PluginContext.Operations.AuthenticateByPin("PIN_PLACEHOLDER");
+                            PluginContext.Operations.DeleteOrder(credentials, order);
+                            _unlinkedOrderIds.Remove(orderId);
                         }
                     }
                 }
@@ -261,7 +261,7 @@ namespace Get.Front.Plugins.PoolEnterance
                 // The popup is shown before the unlink steps, so it appears even if a later step
                 // fails and is only logged.
                 obj.viewManager.ShowOkPopup("", Resource.GuestUnlinked);
-                _order.Add(obj.order.Id);
+                _unlinkedOrderIds.Add(obj.order.Id);
 
                 var credentials = PluginContext.Operations.AuthenticateByPin("PIN_PLACEHOLDER");
                 obj.operationService.DeleteOrderExternalData(obj.order.Id.ToString(), obj.order, credentials);
@@ -284,8 +284,8 @@ namespace Get.Front.Plugins.PoolEnterance
             try
             {
                 string val = obj.operationService.TryGetOrderExternalDataByKey(obj.order, obj.order.Id.ToString());
-                var tariffItems = obj.order.Items.Where(x => !x.Deleted).OfType<IOrderProductItem>();
-                bool hasCommonProduct = tariffItems.Any(item => _list.Contains(item.Product.Id.ToString()));
+                var productItems = obj.order.Items.Where(x => !x.Deleted).OfType<IOrderProductItem>();
+                bool hasCommonProduct = productItems.Any(item => _tariffProductIds.Contains(item.Product.Id.ToString()));
                 PluginContext.Log.Info($"Order {obj.order.Id} hasCommonProduct {hasCommonProduct}");
                 if (val == null)
                 {
