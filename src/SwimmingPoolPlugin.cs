@@ -49,7 +49,7 @@ namespace Get.Front.Plugins.PoolEnterance
             {
                 // Every entry must parse as a Guid and resolve to a product, otherwise the catch
                 // below aborts startup with the config error.
-                this._tariffProductIds = ((System.Collections.IEnumerable)AppSettings.Default.TariffItems).Cast<string>().ToList();
+                this._tariffProductIds = AppSettings.Default.TariffItems.Cast<string>().ToList();
 
                 foreach (var product in products)
                 {
@@ -106,8 +106,8 @@ namespace Get.Front.Plugins.PoolEnterance
                     // without stored data it only warns here, and blocking is left to OrderPay.
                     if (obj.order.CustomerIds.Count == 0)
                     {
-                        CacheModel m = JsonConvert.DeserializeObject<CacheModel>(val);
-                        var client = obj.operationService.GetClientById(m.Guest);
+                        CacheModel link = JsonConvert.DeserializeObject<CacheModel>(val);
+                        var client = obj.operationService.GetClientById(link.Guest);
                         var credentials = PluginContext.Operations.AuthenticateByPin("PIN_PLACEHOLDER");
                         obj.operationService.AddClientToOrder(credentials, obj.order, client);
                     }
@@ -150,8 +150,8 @@ namespace Get.Front.Plugins.PoolEnterance
                     {
                         if (order.CustomerIds.Count == 0)
                         {
-                            CacheModel m = JsonConvert.DeserializeObject<CacheModel>(val);
-                            var client = PluginContext.Operations.GetClientById(m.Guest);
+                            CacheModel link = JsonConvert.DeserializeObject<CacheModel>(val);
+                            var client = PluginContext.Operations.GetClientById(link.Guest);
                             var credentials = PluginContext.Operations.AuthenticateByPin("PIN_PLACEHOLDER");
                             PluginContext.Operations.AddClientToOrder(credentials, order, client);
                         }
@@ -230,8 +230,8 @@ namespace Get.Front.Plugins.PoolEnterance
                     }
                     if (order.CustomerIds.Count == 0)
                     {
-                        CacheModel m = JsonConvert.DeserializeObject<CacheModel>(val);
-                        var client = PluginContext.Operations.GetClientById(m.Guest);
+                        CacheModel link = JsonConvert.DeserializeObject<CacheModel>(val);
+                        var client = PluginContext.Operations.GetClientById(link.Guest);
                         PluginContext.Operations.AddClientToOrder(credentials, order, client);
                     }
                 }
@@ -337,7 +337,7 @@ namespace Get.Front.Plugins.PoolEnterance
             {
                 // Requires at least one table on the order; otherwise First() throws and the
                 // failure is only logged.
-                CacheModel c = new CacheModel
+                CacheModel link = new CacheModel
                 {
                     Guest = client.Id,
                     Table = order.Tables.First().Id,
@@ -347,14 +347,13 @@ namespace Get.Front.Plugins.PoolEnterance
                 var session = PluginContext.Operations.CreateEditSession();
                 var credentials = PluginContext.Operations.AuthenticateByPin("PIN_PLACEHOLDER");
                 var userClient = PluginContext.Operations.GetClientById(order.CustomerIds.First());
-                var x = session.CreateOrder(order.Tables.First());
-                session.AddOrderGuest(userClient.Name, x);
+                var newOrder = session.CreateOrder(order.Tables.First());
+                session.AddOrderGuest(userClient.Name, newOrder);
 
                 var submittedEntities = PluginContext.Operations.SubmitChanges(credentials, session);
-                var res = submittedEntities.Get(x);
-                // The fourth argument is passed as true.
-                PluginContext.Operations.AddOrderExternalData(res.Id.ToString(), JsonConvert.SerializeObject(c), true, res, credentials);
-                PluginContext.Operations.AddClientToOrder(credentials, res, userClient);
+                var createdOrder = submittedEntities.Get(newOrder);
+                PluginContext.Operations.AddOrderExternalData(createdOrder.Id.ToString(), JsonConvert.SerializeObject(link), true, createdOrder, credentials);
+                PluginContext.Operations.AddClientToOrder(credentials, createdOrder, userClient);
             }
             catch (Exception ex)
             {
